@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Azure.WebJobs;
+using Microsoft.Azure.WebJobs.Extensions.Http;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
+using RALBETIX.iDAPv2.Core.Library.Models;
+using RALBETIX.iDAPv2.Core.Library.Office;
+
+namespace RALBETIX.iDAPv2.Azure.Functions
+{
+    public static class WordProcessor
+    {
+        [FunctionName("WordProcessor")]
+        public static async Task<IActionResult> Run(
+            [HttpTrigger(AuthorizationLevel.Function, "get", "post", Route = null)] HttpRequest req,
+            ILogger log)
+        {
+            log.LogInformation("C# HTTP trigger function processed a request.");
+
+            string responseMessage = string.Empty;
+            string requestBody = await new StreamReader(req.Body).ReadToEndAsync();
+            string accountKey = "<storage-account-key>";
+
+            try
+            {
+                PipelineSettings settings = JsonConvert.DeserializeObject<PipelineSettings>(requestBody);
+                InputParameters input = new InputParameters() { appName = settings.DefaultSettings.Container, category = settings.DefaultSettings.Folder, spacyEndpointURL = settings.DefaultSettings.SpacyEndPointURL };
+                WordNLPProcessor wordNLPProcessor = new WordNLPProcessor(settings.DefaultSettings.StorageAccount, accountKey, settings.DefaultSettings.StorageServiceURI, input);
+                wordNLPProcessor.WorkingFolder = @"C:\Home\Output";
+
+                wordNLPProcessor.Process();
+                responseMessage = $"Successfully executed! {settings.DefaultSettings}";
+            }
+            catch (Exception ex)
+            {
+                responseMessage = $"Error executing! {ex.Message} {ex.StackTrace} {requestBody}";
+            }
+
+            return new OkObjectResult(responseMessage);
+        }
+    }
+}
