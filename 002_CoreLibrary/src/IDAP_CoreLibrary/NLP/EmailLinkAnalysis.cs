@@ -45,7 +45,7 @@ namespace RALBETIX.iDAPv2.Core.Library.NLP
             {
                 //We have some researchers cannot export the parquet file with proper schema. Since parquet allows a way to override the schema
                 //passing true allows us to handle this scenario.
-                using (var parquetReader = new ParquetReader(fileReader, null, true))
+                var parquetReader = ParquetReader.CreateAsync(fileReader, null, true).Result;
                 {
                     var dataFields = parquetReader.Schema.GetDataFields();
                     
@@ -55,7 +55,7 @@ namespace RALBETIX.iDAPv2.Core.Library.NLP
                         {
                             
                             //Get the content
-                            var contents = dataFields.Select(sel => cursor.ReadColumn(sel)).ToArray();
+                            var contents = dataFields.Select(sel => { var data = new string[cursor.RowCount]; cursor.ReadAsync(sel, data).AsTask().Wait(); return (Field: sel, Data: data); }).ToArray();
 
 
                             // Create the default object

@@ -1,6 +1,6 @@
 using RALBETIX.iDAPv2.Core.Library.Data;
 using Parquet;
-using Parquet.Data;
+using Parquet.Schema;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -15,37 +15,38 @@ namespace RALBETIX.iDAP.Core.Library
 
         public void Write(string filePath, IList<Dictionary<string, string>> records)
         {
-            IList<DataColumn> cols = new List<DataColumn>();
+            IList<(DataField Field, string[] Data)> cols = new List<(DataField Field, string[] Data)>();
 
             //loop to identify the columns
             foreach (var prop in records.FirstOrDefault().Keys)
             {
-                cols.Add(new DataColumn(new DataField<string>(prop), records.Select(sel => sel.GetValueOrDefault(prop)).ToArray()));
+                cols.Add((new DataField<string>(prop), records.Select(sel => sel.GetValueOrDefault(prop)).ToArray()));
             }
 
             //Create a schema
-            Schema schema = new Schema(cols.Select(sel => sel.Field).ToArray());
+            ParquetSchema schema = new ParquetSchema(cols.Select(sel => sel.Field).ToArray());
 
             using (Stream fileStream = System.IO.File.OpenWrite(filePath))
             {
-                using (var parquetWriter = new ParquetWriter(schema, fileStream))
+                var parquetWriter = ParquetWriter.CreateAsync(schema, fileStream).Result;
                 {
                     using (ParquetRowGroupWriter groupWriter = parquetWriter.CreateRowGroup())
                     {
                         //write for each column
                         foreach (var col in cols)
                         {
-                            groupWriter.WriteColumn(col);
+                            groupWriter.WriteAsync(col.Field, col.Data).Wait();
                         }
                     }
                 }
+                parquetWriter.DisposeAsync().AsTask().Wait();
                 fileStream.Close();
             }
         }
 
         public void Update(string filePath)
         {
-            using (var parquetWriter = new ParquetReader(System.IO.File.OpenWrite(filePath), null, true))
+            var parquetWriter = ParquetReader.CreateAsync(System.IO.File.OpenRead(filePath), null, true).Result;
             {
                 var dataFields = parquetWriter.Schema.GetDataFields();
 
@@ -53,7 +54,7 @@ namespace RALBETIX.iDAP.Core.Library
                 {
                     using (var cursor = parquetWriter.OpenRowGroupReader(i))
                     {
-                        var y = dataFields.Select(sel=>cursor.ReadColumn(sel)).ToArray()[0].Data;
+                        var y = dataFields.Select(sel => { var data = new string[cursor.RowCount]; cursor.ReadAsync(sel, data).AsTask().Wait(); return data; }).ToArray()[0];
                     }
                 }
             }
