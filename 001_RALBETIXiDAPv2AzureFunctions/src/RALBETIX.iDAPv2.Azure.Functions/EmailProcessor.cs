@@ -51,9 +51,9 @@ namespace RALBETIX.iDAPv2.Azure.Functions
         [FunctionName("EmailProcessor_File")]
         public static string SayHello([ActivityTrigger] string name, ILogger log)
         {
-            string accountName = "datalakeaccount";
-            string accountKey = "<storage-account-key>";
-            string storageurl = "https://datalakeaccount.example/";
+            string accountName = Environment.GetEnvironmentVariable("StorageAccount") ?? "datalakeaccount";
+            string accountKey = Environment.GetEnvironmentVariable("StorageAccountKey") ?? "<storage-account-key>";
+            string storageurl = Environment.GetEnvironmentVariable("StorageServiceURI") ?? "https://datalakeaccount.example/";
 
             string errorMessage = string.Empty;
             string tempfilename = string.Empty;

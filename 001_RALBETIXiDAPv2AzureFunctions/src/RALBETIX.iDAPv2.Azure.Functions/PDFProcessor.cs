@@ -21,7 +21,7 @@ namespace RALBETIX.iDAPv2.Azure.Functions
         {
             log.LogInformation("C# HTTP trigger function processed a request.");
 
-            string accountKey = "<storage-account-key>";
+            string accountKey = Environment.GetEnvironmentVariable("StorageAccountKey") ?? "<storage-account-key>";
 
             string responseMessage = string.Empty;
 

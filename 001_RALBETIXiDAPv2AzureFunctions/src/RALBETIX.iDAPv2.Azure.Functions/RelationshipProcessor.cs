@@ -18,7 +18,7 @@ namespace RALBETIX.iDAPv2.Azure.Functions
 {
     public static class RelationshipProcessor
     {
-        private static string accountKey = "<storage-account-key>";
+        private static string accountKey = Environment.GetEnvironmentVariable("StorageAccountKey") ?? "<storage-account-key>";
         private static PipelineSettings data;
         [FunctionName("RelationshipProcessor")]
         public static async Task<List<string>> RunOrchestrator(

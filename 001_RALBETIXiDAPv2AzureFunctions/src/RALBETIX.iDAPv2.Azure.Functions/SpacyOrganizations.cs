@@ -23,7 +23,7 @@ namespace RALBETIX.iDAPv2.Azure.Functions
 
             string requestBody = await new StreamReader(req.Body).ReadToEndAsync();
 
-            INaturalLangProcessor naturalLangProcessor = new SpacyProcessor("http://spacy-service.example/ent");
+            INaturalLangProcessor naturalLangProcessor = new SpacyProcessor(Environment.GetEnvironmentVariable("SpacyEndPointURL") ?? "http://spacy-service.example/ent");
             HashSet<string> sentences = naturalLangProcessor.GetOrgs(requestBody);
 
             StringBuilder stringBuilder = new StringBuilder();

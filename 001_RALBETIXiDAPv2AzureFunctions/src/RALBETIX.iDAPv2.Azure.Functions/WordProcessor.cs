@@ -23,7 +23,7 @@ namespace RALBETIX.iDAPv2.Azure.Functions
 
             string responseMessage = string.Empty;
             string requestBody = await new StreamReader(req.Body).ReadToEndAsync();
-            string accountKey = "<storage-account-key>";
+            string accountKey = Environment.GetEnvironmentVariable("StorageAccountKey") ?? "<storage-account-key>";
 
             try
             {
