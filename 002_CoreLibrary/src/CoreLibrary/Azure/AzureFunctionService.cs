@@ -15,7 +15,7 @@ namespace RALBETIX.iDAPv2.Core.Library
         public string GetKey(string functionAppName, AzureSetupParameters setup)
         {
             string masterKey = string.Empty;
-            var reqURI = "https://management.azure.com/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.Web/sites/{2}/host/default/listkeys?api-version=2021-02-01";
+            var reqURI = (Environment.GetEnvironmentVariable("AzureManagementURL") ?? "https://management.azure.com") + "/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.Web/sites/{2}/host/default/listkeys?api-version=2021-02-01";
             using (var httpClient = new HttpClient())
             {
                 var uri = new Uri(string.Format(reqURI, setup.subscriptionID, setup.resourceGroup, functionAppName));

@@ -26,7 +26,7 @@ namespace RALBETIX.iDAPv2.Core.Library
         public string GetKey(string storageAcctName, AzureSetupParameters setup)
         {
             string accessKey = String.Empty;
-            var reqURI = "https://management.azure.com/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.Storage/storageAccounts/{2}/listKeys?api-version=2021-09-01";
+            var reqURI = (Environment.GetEnvironmentVariable("AzureManagementURL") ?? "https://management.azure.com") + "/subscriptions/{0}/resourceGroups/{1}/providers/Microsoft.Storage/storageAccounts/{2}/listKeys?api-version=2021-09-01";
 
             using (var httpClient = new HttpClient())
             {
