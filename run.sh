@@ -4,6 +4,7 @@
 # bash run.sh test:  the same, then runs the tests and stops what it started.
 # Logs and the host's working folder (the functions' C:\Home\Output) are in .run/.
 set -u
+export DOTNET_CLI_TELEMETRY_OPTOUT=1 DOTNET_NOLOGO=1
 cd "$(dirname "$0")"
 [ -x node_modules/.bin/azurite ] && [ -d node_modules/compromise ] || npm ci --no-audit --no-fund || exit 1
 dotnet build iDAPv2.sln -nologo -v q -clp:NoSummary || exit 1
@@ -21,16 +22,16 @@ trap stop EXIT
 trap 'exit 130' INT TERM
 start() { # name, line of its log that says it is ready, command...
   local name=$1 ready=$2; shift 2
-  "$@" > ".run/$name.log" 2>&1 &
+  setsid "$@" > ".run/$name.log" 2>&1 & # its own session: Ctrl+C reaches the script, which stops the three in order
   pids+=($!)
   for _ in $(seq 1 120); do
-    grep -q "$ready" ".run/$name.log" && return 0
+    grep -qs "$ready" ".run/$name.log" && return 0
     kill -0 "${pids[-1]}" 2>/dev/null || break
     sleep 0.5
   done
   echo "$name did not start:"; cat ".run/$name.log"; exit 1
 }
-start azurite "Table service is successfully listening" node_modules/.bin/azurite --silent --inMemoryPersistence \
+start azurite "Table service is successfully listening" node_modules/.bin/azurite --silent --inMemoryPersistence --disableTelemetry \
   --skipApiVersionCheck --blobHost 127.0.0.1 --queueHost 127.0.0.1 --tableHost 127.0.0.1
 start spacy "listening" node stubs/spacy/server.js
 start host "Now listening" bash -c 'cd .run && exec ../stubs/FunctionsHost/bin/Debug/net10.0/FunctionsHost'

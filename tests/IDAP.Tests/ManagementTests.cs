@@ -48,11 +48,11 @@ namespace IDAP.Tests
         }
 
         [Fact]
-        public void LinkedServicePutsTheStorageDefinition()
+        public async Task LinkedServicePutsTheStorageDefinition()
         {
             using var synapse = new LocalServer(200, "{\"name\":\"lake\",\"properties\":{\"type\":\"AzureBlobFS\"}}");
 
-            string answer = new LinkedService(new HttpClientService(synapse.Url), "lake").StorageAccount("https://lake1.dfs.core.windows.net", "key1").Result;
+            string answer = await new LinkedService(new HttpClientService(synapse.Url), "lake").StorageAccount("https://lake1.dfs.core.windows.net", "key1");
 
             Assert.Equal("{\"name\":\"lake\",\"properties\":{\"type\":\"AzureBlobFS\"}}", answer);
             Assert.Equal("PUT", synapse.Method);
@@ -63,7 +63,7 @@ namespace IDAP.Tests
         }
 
         [Fact]
-        public void HttpClientServiceGetsAndPostsFormDataWithItsHeaders()
+        public async Task HttpClientServiceGetsAndPostsFormDataWithItsHeaders()
         {
             using var server = new LocalServer(path => (200, System.Text.Encoding.UTF8.GetBytes("answer to " + path)));
             var http = new HttpClientService(server.Url);
@@ -71,8 +71,8 @@ namespace IDAP.Tests
             http.SetContentType();
             http.SetFormData(new Dictionary<string, string> { ["grant_type"] = "client_credentials", ["scope"] = "a b" });
 
-            Assert.Equal("answer to /items?id=1", http.GetRequest("/items?id=1").Result);
-            Assert.Equal("answer to /token", http.PostWithFormData("/token").Result);
+            Assert.Equal("answer to /items?id=1", await http.GetRequest("/items?id=1"));
+            Assert.Equal("answer to /token", await http.PostWithFormData("/token"));
             Assert.Equal("POST", server.Method);
             Assert.Equal("grant_type=client_credentials&scope=a+b", server.Body);
             Assert.Equal("Bearer tok1", server.Headers["Authorization"]);
