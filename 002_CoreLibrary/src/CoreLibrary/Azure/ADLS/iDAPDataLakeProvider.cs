@@ -55,9 +55,8 @@ namespace RALBETIX.iDAPv2.Azure.Services.ADLS
         /// </summary>
         public void Upload(string container, string folder, string localPath)
         {
-            var containerClient = serviceClient.GetBlobContainerClient(container);
-            containerClient.CreateIfNotExists();
-            containerClient.GetBlobClient($"{folder}/{Path.GetFileName(localPath)}").Upload(localPath, true);
+            serviceClient.GetBlobContainerClient(container).CreateIfNotExists();
+            GetFile(container, folder, Path.GetFileName(localPath)).Upload(localPath, true);
         }
 
         private BlobClient GetFile(string container, string folder, string fileName)
