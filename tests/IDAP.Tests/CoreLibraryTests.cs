@@ -37,6 +37,7 @@ namespace IDAP.Tests
         {
             string path = Path.Combine(Local.NewFolder(), "records.parquet");
             var writer = new ParquetDataWriter();
+            File.WriteAllText(path, new string('x', 10000)); // a larger file already there
             writer.Write(path, new List<Dictionary<string, string>> {
                 new() { ["From"] = "a@enron.com", ["Body"] = "one" },
                 new() { ["From"] = "b@enron.com", ["Body"] = "two" } });

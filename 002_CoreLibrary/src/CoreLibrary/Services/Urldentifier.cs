@@ -10,13 +10,13 @@ namespace RALBETIX.iDAPv2.Core.Library
     public class Urldentifier
     {
         /// <summary>
-        /// Returns the name a downloaded link is stored under: the last segment of its path, without the query, URL-decoded
+        /// Returns the name a downloaded link is stored under: the file name of its URL-decoded path, without the query
         /// </summary>
         /// <param name="link"></param>
         /// <returns></returns>
         public string GetFileType(string link)
         {
-            return HttpUtility.UrlDecode(Path.GetFileName(new Uri(link).AbsolutePath));
+            return Path.GetFileName(HttpUtility.UrlDecode(new Uri(link).AbsolutePath));
         }
     }
 }

@@ -26,7 +26,7 @@ namespace RALBETIX.iDAP.Core.Library
             //Create a schema
             ParquetSchema schema = new ParquetSchema(cols.Select(sel => sel.Field).ToArray());
 
-            using (Stream fileStream = System.IO.File.OpenWrite(filePath))
+            using (Stream fileStream = System.IO.File.Create(filePath))
             {
                 var parquetWriter = ParquetWriter.CreateAsync(schema, fileStream).Result;
                 {
@@ -46,7 +46,7 @@ namespace RALBETIX.iDAP.Core.Library
 
         public void Update(string filePath)
         {
-            var parquetWriter = ParquetReader.CreateAsync(System.IO.File.OpenRead(filePath), null, true).Result;
+            var parquetWriter = ParquetReader.CreateAsync(System.IO.File.OpenRead(filePath), null, false).Result;
             {
                 var dataFields = parquetWriter.Schema.GetDataFields();
 
@@ -58,6 +58,7 @@ namespace RALBETIX.iDAP.Core.Library
                     }
                 }
             }
+            parquetWriter.DisposeAsync().AsTask().Wait();
         }
     }
 }
