@@ -20,8 +20,27 @@ namespace IDAP.Tests
                     StorageAccountKey = Local.Key, StorageServiceURI = Local.StorageURI, SpacyEndPointURL = Local.SpacyURL }
             });
 
-        private static string Post(string function, string body) =>
-            Http.PostAsync("/api/" + function, new StringContent(body, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
+        private static HttpResponseMessage Send(string function, string body) =>
+            Http.PostAsync("/api/" + function, new StringContent(body, Encoding.UTF8, "application/json")).Result;
+
+        private static string Post(string function, string body) => Send(function, body).Content.ReadAsStringAsync().Result;
+
+        // A request that fails answers 500 with the message, without the stack trace
+        private static void AssertFailsWithoutTrace(string function, string body)
+        {
+            var answer = Send(function, body);
+            Assert.Equal(System.Net.HttpStatusCode.InternalServerError, answer.StatusCode);
+            Assert.DoesNotContain(" at RALBETIX", answer.Content.ReadAsStringAsync().Result);
+        }
+
+        // A link whose last segment holds encoded "../": the file stays in the working folder and is deleted once uploaded
+        private static string ClimbingLink(LocalServer files, string name) => files.Url + "/files/..%2F..%2F" + name;
+
+        private static void AssertNoLocalCopy(string name)
+        {
+            Assert.False(File.Exists(Path.Combine(Local.HostFolder(), "..", name)));
+            Assert.False(File.Exists(Path.Combine(Local.HostFolder(), @"C:\Home\Output", name)));
+        }
 
         // Starts an orchestration and polls its status URL until it ends; returns its output
         private static JToken RunOrchestration(string function, string settings)
@@ -47,15 +66,18 @@ namespace IDAP.Tests
         public void DownloadsStoresEachLinkInItsFolder()
         {
             using var files = FileServer();
-            string container = Local.NewContainer();
+            string container = Local.NewContainer(), name = Guid.NewGuid().ToString("N") + ".csv";
 
             string answer = Post("Downloads", Settings(container, "raw",
                 new DownloadLinkParameters() { Link = files.Url + "/files/one.csv" },
-                new DownloadLinkParameters() { Link = files.Url + "/files/two%20b.csv?sig=x", Folder = "other" }));
+                new DownloadLinkParameters() { Link = files.Url + "/files/two%20b.csv?sig=x", Folder = "other" },
+                new DownloadLinkParameters() { Link = ClimbingLink(files, name) }));
 
             Assert.Equal("", answer);
             Assert.Equal("contents of /files/one.csv", Local.ReadFile(container, "raw", "one.csv"));
             Assert.Equal("contents of /files/two b.csv", Local.ReadFile(container, "other", "two b.csv"));
+            Assert.Equal($"contents of /files/../../{name}", Local.ReadFile(container, "raw", name));
+            AssertNoLocalCopy(name);
         }
 
         [Fact]
@@ -68,18 +90,20 @@ namespace IDAP.Tests
                 Post("Downloads", Settings(container, "raw", new DownloadLinkParameters() { Link = "" })));
             Assert.Equal($"Unable to download {files.Url}/missing.csv",
                 Post("Downloads", Settings(container, "raw", new DownloadLinkParameters() { Link = files.Url + "/missing.csv" })));
+            AssertFailsWithoutTrace("Downloads", "{}");
         }
 
         [Fact]
         public void DownloadsProcessorStoresTheLinksThroughItsActivity()
         {
             using var files = FileServer();
-            string container = Local.NewContainer();
+            string container = Local.NewContainer(), name = Guid.NewGuid().ToString("N") + ".json";
 
-            var output = RunOrchestration("DownloadsProcessor_HttpStart", Settings(container, "raw", new DownloadLinkParameters() { Link = files.Url + "/files/data.json" }));
+            var output = RunOrchestration("DownloadsProcessor_HttpStart", Settings(container, "raw", new DownloadLinkParameters() { Link = ClimbingLink(files, name) }));
 
             Assert.Equal(new[] { "" }, output.ToObject<string[]>());
-            Assert.Equal("contents of /files/data.json", Local.ReadFile(container, "raw", "data.json"));
+            Assert.Equal($"contents of /files/../../{name}", Local.ReadFile(container, "raw", name));
+            AssertNoLocalCopy(name);
         }
 
         [Fact]
@@ -90,7 +114,7 @@ namespace IDAP.Tests
             Local.DataLake().Upload(container, "mail", Path.Combine(local, "enron mail.tar.gz"));
 
             var output = RunOrchestration("EmailProcessor_HttpStart", Settings(container, "other",
-                new DownloadLinkParameters() { Link = "http://127.0.0.1:1/enron%20mail.tar.gz?sig=x", Folder = "mail", DownloadType = "Email" },
+                new DownloadLinkParameters() { Link = "http://127.0.0.1:1/..%2F..%2Fenron%20mail.tar.gz?sig=x", Folder = "mail", DownloadType = "Email" },
                 new DownloadLinkParameters() { Link = "http://127.0.0.1:1/notes.pdf", DownloadType = "pdf" }));
 
             Assert.Equal(new[] { $"Successfully Processed enron mail.tar.gz and uploaded contents to Container:{container} Folder:mail!" }, output.ToObject<string[]>());
@@ -100,16 +124,24 @@ namespace IDAP.Tests
         [Fact]
         public void RelationshipProcessorWritesTheRelationsOfEachParquetFileIntoTheWorkingFolder()
         {
-            string container = Local.NewContainer(), local = Local.NewFolder(), name = Guid.NewGuid().ToString("N");
-            new ParquetDataWriter().Write(Path.Combine(local, name + ".parquet"), new List<Dictionary<string, string>> {
-                new() { ["Message-ID"] = "<7>", ["From"] = "a@enron.com", ["Body"] = "Ask Kenneth Lay." } });
-            Local.DataLake().Upload(container, "mail", Path.Combine(local, name + ".parquet"));
+            // two runs at once, each on its own folder
+            string container = Local.NewContainer(), local = Local.NewFolder();
+            string[] folders = { "mail", "other" }, names = { Guid.NewGuid().ToString("N"), Guid.NewGuid().ToString("N") };
+            for (int i = 0; i < 2; i++)
+            {
+                new ParquetDataWriter().Write(Path.Combine(local, names[i] + ".parquet"), new List<Dictionary<string, string>> {
+                    new() { ["Message-ID"] = $"<{i}>", ["From"] = "a@enron.com", ["Body"] = "Ask Kenneth Lay." } });
+                Local.DataLake().Upload(container, folders[i], Path.Combine(local, names[i] + ".parquet"));
+            }
 
-            var output = RunOrchestration("RelationshipProcessor_HttpStart", Settings(container, "mail"));
+            var runs = folders.Select(folder => Task.Run(() => RunOrchestration("RelationshipProcessor_HttpStart", Settings(container, folder)))).ToArray();
 
-            Assert.Equal(new[] { $"Completed Processing mail/{name}.parquet!" }, output.ToObject<string[]>());
-            Assert.Equal("a@enron.com,Email,Kenneth Lay,Email,<7>",
-                Local.Lines(File.ReadAllText(Path.Combine(Local.HostFolder(), @"C:\Home\Output", name + ".parquet0.relations")))[1]);
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.Equal(new[] { $"Completed Processing {folders[i]}/{names[i]}.parquet!" }, runs[i].Result.ToObject<string[]>());
+                Assert.Equal($"a@enron.com,Email,Kenneth Lay,Email,<{i}>",
+                    Local.Lines(File.ReadAllText(Path.Combine(Local.HostFolder(), @"C:\Home\Output", names[i] + ".parquet0.relations")))[1]);
+            }
         }
 
         [Theory]
@@ -126,6 +158,7 @@ namespace IDAP.Tests
 
             Assert.StartsWith("Successfully executed!", Post(function, Settings(container, "docs")));
             Assert.Equal($"docs/{document},File,Kenneth Lay,Person,File", Local.Lines(Local.ReadFile(container, "docs", document + ".relations"))[1]);
+            AssertFailsWithoutTrace(function, "{\"DefaultSettings\": ");
         }
 
         [Theory]

@@ -19,7 +19,7 @@ namespace RALBETIX.iDAPv2.Azure.Functions
     {
         [FunctionName("Downloads")]
         public static async Task<IActionResult> Run(
-            [HttpTrigger(AuthorizationLevel.Anonymous, "get", "post", Route = null)] HttpRequest req,
+            [HttpTrigger(AuthorizationLevel.Function, "get", "post", Route = null)] HttpRequest req,
             ILogger log)
         {
             log.LogInformation("C# HTTP trigger function processed a request.");
@@ -79,7 +79,7 @@ namespace RALBETIX.iDAPv2.Azure.Functions
                             extractedFileName = Path.GetFileName(uri.PathAndQuery);
                         }
 
-                        extractedFileName = HttpUtility.UrlDecode(Path.GetFileName(extractedFileName));
+                        extractedFileName = Path.GetFileName(HttpUtility.UrlDecode(extractedFileName));
 
                         IDataLakeProvider dataLakeProvider = new iDAPDataLakeProvider(new DataLakeCredentials(accountName, accountKey, storageUrl));
 
@@ -87,6 +87,7 @@ namespace RALBETIX.iDAPv2.Azure.Functions
                         if (downloadService.Download(item.Link, Path.Combine(workingFolder, extractedFileName)))
                         {
                             dataLakeProvider.Upload(item.Container, item.Folder, Path.Combine(workingFolder, extractedFileName));
+                            File.Delete(Path.Combine(workingFolder, extractedFileName));
                         }
                         else
                         {
@@ -97,7 +98,8 @@ namespace RALBETIX.iDAPv2.Azure.Functions
             }
             catch (Exception ex)
             {
-                errorMessage = ex.Message + " Stack Trace:" + ex.StackTrace;
+                log.LogError(ex, ex.Message);
+                return new ObjectResult(ex.Message) { StatusCode = StatusCodes.Status500InternalServerError };
             }
 
             return new OkObjectResult(errorMessage);

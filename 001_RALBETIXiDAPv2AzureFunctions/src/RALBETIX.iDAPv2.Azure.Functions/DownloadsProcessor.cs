@@ -85,7 +85,7 @@ namespace RALBETIX.iDAPv2.Azure.Functions
                             extractedFileName = Path.GetFileName(uri.PathAndQuery);
                         }
 
-                        extractedFileName = HttpUtility.UrlDecode(Path.GetFileName(extractedFileName));
+                        extractedFileName = Path.GetFileName(HttpUtility.UrlDecode(extractedFileName));
 
                         IDataLakeProvider dataLakeProvider = new iDAPDataLakeProvider(new DataLakeCredentials(accountName, accountKey, storageUrl));
 
@@ -93,6 +93,7 @@ namespace RALBETIX.iDAPv2.Azure.Functions
                         if (downloadService.DownloadNew(item.Link, Path.Combine(workingFolder, extractedFileName)))
                         {
                             dataLakeProvider.Upload(item.Container, item.Folder, Path.Combine(workingFolder, extractedFileName));
+                            File.Delete(Path.Combine(workingFolder, extractedFileName));
                         }
                         else
                         {
@@ -115,7 +116,7 @@ namespace RALBETIX.iDAPv2.Azure.Functions
 
         [FunctionName("DownloadsProcessor_HttpStart")]
         public static async Task<HttpResponseMessage> HttpStart(
-            [HttpTrigger(AuthorizationLevel.Anonymous, "get", "post")] HttpRequestMessage req,
+            [HttpTrigger(AuthorizationLevel.Function, "get", "post")] HttpRequestMessage req,
             [DurableClient] IDurableOrchestrationClient starter,
             ILogger log)
         {

@@ -19,14 +19,13 @@ namespace RALBETIX.iDAPv2.Azure.Functions
     public static class RelationshipProcessor
     {
         private static string accountKey = Environment.GetEnvironmentVariable("StorageAccountKey") ?? "<storage-account-key>";
-        private static PipelineSettings data;
         [FunctionName("RelationshipProcessor")]
         public static async Task<List<string>> RunOrchestrator(
     [OrchestrationTrigger] IDurableOrchestrationContext context)
         {
             var outputs = new List<string>();
 
-            data = context.GetInput<PipelineSettings>();
+            PipelineSettings data = context.GetInput<PipelineSettings>();
 
             iDAPDataLakeProvider dataLakeProvider = new iDAPDataLakeProvider(
                         new DataLakeCredentials(data.DefaultSettings.StorageAccount, accountKey, data.DefaultSettings.StorageServiceURI));
@@ -37,7 +36,7 @@ namespace RALBETIX.iDAPv2.Azure.Functions
             {
                 if (item.ToLower().EndsWith(".parquet"))
                 {
-                    outputs.Add(await context.CallActivityAsync<string>("RelationshipProcessor_Hello", item));
+                    outputs.Add(await context.CallActivityAsync<string>("RelationshipProcessor_Hello", (item, data)));
                 }
             }
 
@@ -45,8 +44,9 @@ namespace RALBETIX.iDAPv2.Azure.Functions
         }
 
         [FunctionName("RelationshipProcessor_Hello")]
-        public static string SayHello([ActivityTrigger] string name, ILogger log)
+        public static string SayHello([ActivityTrigger] IDurableActivityContext context, ILogger log)
         {
+            var (name, data) = context.GetInput<(string, PipelineSettings)>();
             log.LogInformation("Processing: " + name + ".");
 
             string workingFolder = Path.Combine(@"C:\Home\Output");
@@ -64,7 +64,7 @@ namespace RALBETIX.iDAPv2.Azure.Functions
 
         [FunctionName("RelationshipProcessor_HttpStart")]
         public static async Task<HttpResponseMessage> HttpStart(
-            [HttpTrigger(AuthorizationLevel.Anonymous, "get", "post")] HttpRequestMessage req,
+            [HttpTrigger(AuthorizationLevel.Function, "get", "post")] HttpRequestMessage req,
             [DurableClient] IDurableOrchestrationClient starter,
             ILogger log)
         {

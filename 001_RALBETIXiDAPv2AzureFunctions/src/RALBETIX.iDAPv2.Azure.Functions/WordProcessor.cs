@@ -37,7 +37,8 @@ namespace RALBETIX.iDAPv2.Azure.Functions
             }
             catch (Exception ex)
             {
-                responseMessage = $"Error executing! {ex.Message} {ex.StackTrace} {requestBody}";
+                log.LogError(ex, "Error executing!");
+                return new ObjectResult($"Error executing! {ex.Message} {requestBody}") { StatusCode = StatusCodes.Status500InternalServerError };
             }
 
             return new OkObjectResult(responseMessage);
