@@ -68,8 +68,8 @@ namespace RALBETIX.iDAPv2.Azure.Functions
             {
                 iDAPDataLakeProvider dataLakeProvider = new iDAPDataLakeProvider(new DataLakeCredentials(accountName, accountKey, storageurl));
 
-                Urldentifier urldentifier = new Urldentifier();
-                tempfilename = urldentifier.GetFileType(item.Link);
+                UrlIdentifier urlIdentifier = new UrlIdentifier();
+                tempfilename = urlIdentifier.GetFileName(item.Link);
                 dataLakeProvider.Download(item.Container, item.Folder, tempfilename, Path.Combine(workingFolder, tempfilename));
 
                 // call email
