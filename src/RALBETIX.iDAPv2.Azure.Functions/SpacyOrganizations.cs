@@ -24,10 +24,10 @@ namespace RALBETIX.iDAPv2.Azure.Functions
             string requestBody = await new StreamReader(req.Body).ReadToEndAsync();
 
             INaturalLangProcessor naturalLangProcessor = new SpacyProcessor(Environment.GetEnvironmentVariable("SpacyEndPointURL") ?? "http://spacy-service.example/ent");
-            HashSet<string> sentences = naturalLangProcessor.GetOrgs(requestBody);
+            HashSet<string> organizations = naturalLangProcessor.GetOrgs(requestBody);
 
             StringBuilder stringBuilder = new StringBuilder();
-            foreach (var item in sentences)
+            foreach (var item in organizations)
             {
                 stringBuilder.Append($"{item}  /  ");
             }

@@ -31,11 +31,11 @@ namespace RALBETIX.iDAPv2.Core.Library
         /// <returns></returns>
         public async Task<string> PutRequest(string reqUri, string body)
         {
-            var responseString = await _httpClient.PutAsync(
+            var response = await _httpClient.PutAsync(
                                         reqUri,
                                         new StringContent(body, Encoding.UTF8, "application/json"));
 
-            return await responseString.Content.ReadAsStringAsync();
+            return await response.Content.ReadAsStringAsync();
         }
 
         /// <summary>

@@ -46,19 +46,19 @@ namespace RALBETIX.iDAP.Core.Library
 
         public void Update(string filePath)
         {
-            var parquetWriter = ParquetReader.CreateAsync(System.IO.File.OpenRead(filePath), null, false).Result;
+            var parquetReader = ParquetReader.CreateAsync(System.IO.File.OpenRead(filePath), null, false).Result;
             {
-                var dataFields = parquetWriter.Schema.GetDataFields();
+                var dataFields = parquetReader.Schema.GetDataFields();
 
-                for (int i = 0; i < parquetWriter.RowGroupCount; i++)
+                for (int i = 0; i < parquetReader.RowGroupCount; i++)
                 {
-                    using (var cursor = parquetWriter.OpenRowGroupReader(i))
+                    using (var cursor = parquetReader.OpenRowGroupReader(i))
                     {
-                        var y = dataFields.Select(sel => { var data = new string[cursor.RowCount]; cursor.ReadAsync(sel, data).AsTask().Wait(); return data; }).ToArray()[0];
+                        var firstColumn = dataFields.Select(sel => { var data = new string[cursor.RowCount]; cursor.ReadAsync(sel, data).AsTask().Wait(); return data; }).ToArray()[0];
                     }
                 }
             }
-            parquetWriter.DisposeAsync().AsTask().Wait();
+            parquetReader.DisposeAsync().AsTask().Wait();
         }
     }
 }
