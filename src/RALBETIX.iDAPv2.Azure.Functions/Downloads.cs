@@ -24,8 +24,6 @@ namespace RALBETIX.iDAPv2.Azure.Functions
         {
             log.LogInformation("C# HTTP trigger function processed a request.");
 
-            string name = req.Query["name"];
-
             string requestBody = string.Empty;
 
             string accountKey = string.Empty;

@@ -76,9 +76,9 @@ namespace RALBETIX.iDAPv2.Core.Library.NLP
 
                             IList<RelationEntity> records = new List<RelationEntity>();
 
-                            var bodies = (string[])bodyContents.Data;
-                            var froms = (string[])fromContents.Data;
-                            var messageIDList = (string[])messageIDContents.Data;
+                            var bodies = bodyContents.Data;
+                            var froms = fromContents.Data;
+                            var messageIDList = messageIDContents.Data;
 
                             //loop the body contents
                             for (int index = 0; index < bodies.Length; index++)
